@@ -15,7 +15,6 @@ namespace WindowsService
     /// </summary>
     public class Worker
     {
-        private const int interval = 10; // seconds between checking for new files
         public volatile bool ServiceStarted; // Indicates if the service is started. Enables thread termination
         private WorkerConf conf;
         private EventLog eventLog;
@@ -322,7 +321,7 @@ namespace WindowsService
                 // If there are no input files, wait and check again
                 if (inFiles.Length == 0)
                 {
-                    Thread.Sleep(new TimeSpan(0, 0, interval));
+                    Thread.Sleep(TimeSpan.FromMilliseconds(conf.pollingIntervalMs));
                 }
                 else
                 {
@@ -369,7 +368,7 @@ namespace WindowsService
                         {
                             sem.Release(); // free worker position
                         }
-                        Thread.Sleep(new TimeSpan(0, 0, interval));
+                        Thread.Sleep(TimeSpan.FromMilliseconds(conf.pollingIntervalMs));
                         continue;
                     }
 
@@ -444,7 +443,7 @@ namespace WindowsService
                     // The pause is skipped after a stop so the thread exits sooner. The slot is
                     // still released.
                     if (ServiceStarted == true)
-                        Thread.Sleep(new TimeSpan(0, 0, interval));
+                        Thread.Sleep(TimeSpan.FromMilliseconds(conf.pollingIntervalMs));
 
                     if (sem != null)
                     {
