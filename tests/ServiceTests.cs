@@ -59,8 +59,7 @@ namespace Tests
         }
 
         // Starts the service on a config with these jobs, waits until done() or 60 s, and stops it.
-        // Returns how long OnStop took.
-        TimeSpan Run(Func<bool> done, params WorkerConf[] jobs)
+        void Run(Func<bool> done, params WorkerConf[] jobs)
         {
             Conf c = new Conf();
             c.workerConf.Clear();
@@ -76,10 +75,8 @@ namespace Tests
             }
             finally
             {
-                watch.Restart();
                 service.StopNow();
             }
-            return watch.Elapsed;
         }
 
         [Fact]
@@ -89,9 +86,11 @@ namespace Tests
             Install.Clip(job.inFolder, "clip.avi");
             Install.NoVideo(job.inFolder, "text.avi");
 
-            TimeSpan stopping = Run(() => Log(job, "success") != "" && Log(job, "fail") != "", job);
+            Stopwatch watch = Stopwatch.StartNew();
+            Run(() => Log(job, "success") != "" && Log(job, "fail") != "", job);
 
-            Assert.True(stopping.TotalSeconds < 30);
+            // Both files and the stop take well under 9 s when the worker polls every 500 ms.
+            Assert.True(watch.Elapsed.TotalSeconds < 9);
             Assert.Equal(new[] { "clip.avi" }, Names(job.doneFolder));
             Assert.Equal(new[] { "text.avi" }, Names(job.errorFolder));
             Assert.Equal(new[] { "clip.avi.FLV" }, Names(job.outFolder));
