@@ -21,9 +21,6 @@ namespace Tests
             Assert.Equal(2, read.workerConf.Count);
             Assert.Equal("first", ((WorkerConf)read.workerConf[0]).name);
             Assert.Equal("second", ((WorkerConf)read.workerConf[1]).name);
-
-            File.WriteAllText(dir + "/bad.xml", "<Conf>");
-            Assert.Null(Conf.Deserialize(dir + "/bad.xml"));
         }
 
         [Fact]

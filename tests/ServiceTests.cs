@@ -135,7 +135,7 @@ namespace Tests
         }
 
         [Fact]
-        public void MissingConfigFileIsWrittenWithTheDefaults()
+        public void MissingConfigFileIsWrittenWithTheDefaultsAndABrokenOneIsKept()
         {
             string config = dir + "/new.xml";
             Service service = new Service();
@@ -145,6 +145,10 @@ namespace Tests
             WorkerConf job = (WorkerConf)Assert.Single(Conf.Deserialize(config).workerConf);
             Assert.Equal(Conf.DataPath() + @"\in\", job.inFolder);
             Assert.Equal(Install.Path + @"\presets\Default.settings", job.TVESDKSettingsFile);
+
+            File.WriteAllText(dir + "/broken.xml", "<Conf>");
+            Assert.Throws<InvalidOperationException>(() => new Service().Start(dir + "/broken.xml"));
+            Assert.Equal("<Conf>", File.ReadAllText(dir + "/broken.xml"));
         }
 
         [Fact]

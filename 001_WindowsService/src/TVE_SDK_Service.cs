@@ -131,7 +131,8 @@ namespace WindowsService
 
         /// <summary>
         /// The first start parameter, if given, names the config file; otherwise null is passed on.
-        /// If no configuration loads, a default one is written back so later starts find it.
+        /// If the config file does not exist, a default one is written so later starts find it; one
+        /// that cannot be read or parsed makes the start throw.
         /// </summary>
         protected override void OnStart(string[] args)
         {

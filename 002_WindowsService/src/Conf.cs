@@ -48,6 +48,7 @@ namespace WindowsService
       // is absent; either makes the next lines throw.
       key = key.OpenSubKey(@"SOFTWARE\BrivaZo Software\Web Video Machine");
       Object o = key.GetValue("InstallPath");
+      key.Close();
       return o.ToString();
     }
 
@@ -72,18 +73,20 @@ namespace WindowsService
     {
       if (null == filename) filename = DataPath() + @"\" + configFilename;
       XmlSerializer Serializer = new XmlSerializer(typeof(Conf)); 
-      StreamReader stream;
+      StreamReader stream = null;
       Conf c;
       try
       {
         stream = File.OpenText(filename);
         c = (Conf) Serializer.Deserialize(stream);
       } 
-      catch(Exception)
+      catch(Exception e)
       {
-          // Any read or parse failure, including a missing file, returns null; the caller treats
-          // null as "create defaults".
-          return null;
+          if (stream != null) stream.Close();
+          // Only a missing file returns null; the caller treats null as "create defaults". Any
+          // other read or parse failure is thrown, so an existing file is never overwritten.
+          if (e is FileNotFoundException || e is DirectoryNotFoundException) return null;
+          throw;
       }
       stream.Close();
       // Clear drops the default worker the constructor added during deserialization, so the list
