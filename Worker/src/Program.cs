@@ -8,7 +8,7 @@ using System.Threading;
 
 namespace WindowsService
 {
-    // 0.Program Arguments:  0.Media Name, 1.Out File name without transport, 2.Preset file path, 3.Preset Index (optional)
+    // Program arguments: 0.Media Name, 1.Out File name without transport, 2.Preset file path, 3.Max duration in ms (optional)
 
     class Program
     {
@@ -42,13 +42,13 @@ namespace WindowsService
             String mediaFName = args[0];
             String outNoTrnsprt = args[1];
             String presetFPath = args[2];
-            int previewIndex = -1;
+            int maxDurationMs = -1;
 
             if (args.Length >= 4)
             {
                 // Throws FormatException on non-numeric input, and this line is outside any try,
                 // so the process ends without a log entry.
-                previewIndex = Convert.ToInt32(args[3],10);
+                maxDurationMs = Convert.ToInt32(args[3],10);
             }
 
             Conf configuration = Conf.Deserialize();
@@ -101,11 +101,11 @@ namespace WindowsService
             {
                 if (IS_ASYNC)
                 {
-                    tve.EncodeAsync(mediaFName,0, previewIndex);
+                    tve.EncodeAsync(mediaFName,0, maxDurationMs);
                 }
                 else
                 {
-                    encodeResult = tve.Encode(mediaFName, 0, previewIndex);
+                    encodeResult = tve.Encode(mediaFName, 0, maxDurationMs);
                 }
             }
             catch(Exception ex)
