@@ -119,9 +119,9 @@ namespace WindowsService
         /// </summary>
         private string normalizePath(string str)
         {
-            char lastSlash = str[str.Length - 1];
+            char lastChar = str[str.Length - 1];
 
-            if (lastSlash != '\\' && lastSlash != '/')
+            if (lastChar != '\\' && lastChar != '/')
             {
                 str = str + '\\';
             }
