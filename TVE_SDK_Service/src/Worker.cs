@@ -394,8 +394,8 @@ namespace WindowsService
                                 // is added, for example 4821_clip.avi.
                                 if (File.Exists(destFile))
                                 {
-                                    Random randomstr = new Random();
-                                    destFile = conf.doneFolder + randomstr.Next(100000) + "_" + filename;
+                                    Random random = new Random();
+                                    destFile = conf.doneFolder + random.Next(100000) + "_" + filename;
                                 }
                                 File.Move(conf.inFolder + filename, destFile);
                             }
@@ -413,9 +413,9 @@ namespace WindowsService
                                 string destFile = conf.errorFolder + filename;
                                 if (File.Exists(destFile))
                                 {
-                                    Random randomstr = new Random();
+                                    Random random = new Random();
                                     // Same clash rule as for doneFolder.
-                                    destFile = conf.errorFolder + randomstr.Next(100000) + "_" + filename;
+                                    destFile = conf.errorFolder + random.Next(100000) + "_" + filename;
                                 }
                                 File.Move(conf.inFolder + filename, destFile);
                             }
