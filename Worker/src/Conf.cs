@@ -145,7 +145,6 @@ namespace WindowsService
       pollingIntervalMs = 10000;
       executeProgramSuccess = "";
       executeProgramFail = "";
-      executeProgramSuccess = "";
       processTimeoutMs = 60000;
       enabled = true;
       maxDurationMs = -1;
